@@ -137,4 +137,45 @@ namespace Navigator_Server_v._1._0
         public bool Erase { get; set; } = false;
         public bool GoApp { get; set; } = true;
     }
+
+    /// <summary>
+    /// Запрос на обнуление петли (C0)
+    /// </summary>
+    public class ResetSpotRequest
+    {
+        public string ControllerId { get; set; } = string.Empty;
+        public int SpotNumber { get; set; }
+        public int Adress1 { get; set; }
+        public int DipDetectorAdress { get; set; }
+        public string Isloop { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Запрос с одним идентификатором контроллера
+    /// </summary>
+    public class ControllerRequest
+    {
+        public string ControllerId { get; set; }
+    }
+
+    /// <summary>
+    /// Запрос на запуск TCP сервера на порту
+    /// </summary>
+    public class TcpRestartRequest
+    {
+        public int Port { get; set; }
+    }
+
+    /// <summary>
+    /// Запрос на сохранение настроек ДИП (C1)
+    /// </summary>
+    public class SaveSettingsRequest
+    {
+        public string ControllerId { get; set; } = string.Empty;
+        public string Isloop { get; set; } = string.Empty;
+        public int Adress1 { get; set; }
+        public int Sens { get; set; }
+        public int Porog { get; set; }
+        public List<int>? C1Payload { get; set; }
+    }
 }

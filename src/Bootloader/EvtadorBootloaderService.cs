@@ -94,13 +94,13 @@ public sealed class EvtadorBootloaderService
         {
             try
             {
-                // keepSocketConnectedAfter leaves the socket open so a later StartProgram can
-                // reuse the ready bootloader.
+                // keepPaused leaves the poll loop paused after the action so a later StartProgram
+                // can reuse the ready bootloader.
                 await _tcpServer.RunBootloaderExclusiveAsync(sessionControllerId, async (stream, token) =>
                 {
                     var link = new NetworkStreamBootLink(stream, State.AddLog);
                     await ConnectBootByCommandAsync(link, uartAddress, token);
-                }, ct, keepSocketConnectedAfter: true);
+                }, ct, keepPaused: true);
 
                 State.Complete(true, "Бутлоадер на связи. Можно прошивать.", keepBootReady: true);
             }
@@ -301,7 +301,7 @@ public sealed class EvtadorBootloaderService
         }
 
         // The verify buffer is 32 bytes larger than one frame to allow for leading noise.
-        // expectedLength lets the read return once a full frame has arrived.
+        // minBytes lets the read return once a full frame has arrived.
         var readFrameLen = 3 + EvtadorBootProtocol.PageSize + 2;
         if (verify)
         {
@@ -315,7 +315,7 @@ public sealed class EvtadorBootloaderService
                 for (var attempt = 1; attempt <= 5; attempt++)
                 {
                     var tx = EvtadorBootProtocol.BuildReadPage(controllerId, addr);
-                    var rx = await link.TransactAsync(tx, readFrameLen + 32, 12000, ct, expectedLength: readFrameLen);
+                    var rx = await link.TransactAsync(tx, readFrameLen + 32, 12000, ct, minBytes: readFrameLen);
                     if (TryParseReadPage(rx, out data) && data!.Length == EvtadorBootProtocol.PageSize)
                         break;
                     data = null;
