@@ -563,6 +563,7 @@ namespace Navigator_Server_v._1._0
                 if (activeController.HasValue)
                 {
                     _activeControllers.TryRemove(activeController.Value, out _);
+                    _parkingManager?.ClearCommandQueue(activeController.Value);
                 }
 
                 // _sessionStream is cleared only if it still points to this session's stream, so a
