@@ -794,8 +794,9 @@ namespace Navigator_Server_v._1._0
                     await Task.Delay(Math.Min(5, Math.Max(1, remainingMs)));
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
+                // A socket closed by DisconnectCurrentClient ends the session in HandleClient.
                 throw;
             }
             catch (Exception ex)

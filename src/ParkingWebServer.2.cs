@@ -117,6 +117,12 @@ namespace Navigator_Server_v._1._0
                         case "/api/event-journal": ServeEventJournalApi(response, query); return;
                         case "/api/bootloader/status": ServeBootloaderStatus(response); return;
                         case "/api/tcp/status": ServeTcpStatus(response); return;
+                        case "/tcp-diagnostic": SendResponse(response, "application/json", _tcpServer.GetTcpInboundDiagnosticJson()); return;
+                        case "/api/settings": ServeSettings(response); return;
+                        case "/api/traffic-lights": SendJson(response, _parkingManager.GetTrafficLights(controllerId)); return;
+                        case "/api/controller-inputs": SendJson(response, new { controllerId, inputs = _parkingManager.GetControllerInputs(controllerId) }); return;
+                        case "/api/controller-settings": await ServeGetControllerSettings(response, controllerId); return;
+                        case "/api/stats": ServeStatsApi(response, query); return;
                     }
                 }
                 else if (method == "POST")
@@ -138,6 +144,13 @@ namespace Navigator_Server_v._1._0
                         case "/api/tcp/start": await ServeTcpStart(response, request); return;
                         case "/api/tcp/stop": ServeTcpStop(response); return;
                         case "/api/tcp/restart-web": ServeTcpRestartWebServer(response); return;
+                        case "/api/tcp/disconnect": ServeTcpDisconnect(response); return;
+                        case "/api/control/relay": ServeControlRelay(response, await ReadBody(request)); return;
+                        case "/api/control/post-clean": ServeControlPostClean(response, await ReadBody(request)); return;
+                        case "/api/settings/wash-name": ServeSaveWashName(response, await ReadBody(request)); return;
+                        case "/api/settings/monitor-code": ServeSaveMonitorCode(response, await ReadBody(request)); return;
+                        case "/api/settings/verify-code": ServeVerifyCode(response, await ReadBody(request)); return;
+                        case "/api/settings/extra": ServeSaveExtraSettings(response, await ReadBody(request)); return;
                     }
                 }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.EntityFrameworkCore;
 
 namespace Navigator_Server_v._1._0
@@ -57,6 +59,16 @@ namespace Navigator_Server_v._1._0
                 }
             }
             return db;
+        }
+
+        /// <summary> Помывки в интервале UTC [fromUtc, toUtc), по времени. </summary>
+        public static List<WashRecord> QueryWashes(DateTime fromUtc, DateTime toUtc)
+        {
+            using var db = Open();
+            return db.Washes
+                .Where(w => w.WashedAt >= fromUtc && w.WashedAt < toUtc)
+                .OrderBy(w => w.WashedAt)
+                .ToList();
         }
 
         /// <summary> Записать помывку; ошибка записи только логируется. </summary>

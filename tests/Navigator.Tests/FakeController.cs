@@ -16,6 +16,7 @@ public sealed class FakeController : IDisposable
 
     public byte[] Status { get; set; }
     public bool AnswerCommands { get; set; } = true;
+    public byte[] Config { get; } = Enumerable.Range(1, 24).Select(i => (byte)i).ToArray();
     public List<byte[]> Received { get; } = new();
     public Dictionary<uint, byte> Flash { get; } = new();
 
@@ -99,6 +100,7 @@ public sealed class FakeController : IDisposable
         {
             lock (Received) Received.Add(f);
             if (f[3] == 0xCD) _boot = true;
+            else if (f[3] == 0xC2) Send(FcFrame(0xC2, Config));
             else if (AnswerCommands) Send(WithCrc(0xFF, 0xCB, 0xA0, 0x00, f[3]));
             return;
         }
