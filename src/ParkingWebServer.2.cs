@@ -103,6 +103,12 @@ namespace Navigator_Server_v._1._0
                 {
                     switch (path)
                     {
+                        case "/":
+                        case "/index.html": ServeLedBoardPage(response, pathPrefix, "index.html"); return;
+                        case "/monitor.html": ServeLedBoardPage(response, pathPrefix, "monitor.html"); return;
+                        case "/stats.html": SendResponse(response, "text/html; charset=utf-8", GenerateStatsHtml(pathPrefix)); return;
+                        case "/style.css": ServeBundledFile(response, "style.css", "text/css; charset=utf-8"); return;
+                        case "/script.js": ServeBundledFile(response, "script.js", "application/javascript; charset=utf-8"); return;
                         case "/dashboard.html": ServeParkingDashboard(response, pathPrefix); return;
                         case "/tcp-control.html": SendResponse(response, "text/html; charset=utf-8", GenerateTcpControlHtml(pathPrefix)); return;
                         case "/tcp-control.js": ServeTcpControlJavaScript(response); return;
@@ -161,6 +167,16 @@ namespace Navigator_Server_v._1._0
                 Console.WriteLine($"❌ Ошибка обработки запроса {request.Url}: {ex.Message}");
                 ServeError(response, ex);
             }
+        }
+
+        /// <summary> Файл рядом с исполняемым файлом как есть (стили, скрипт). </summary>
+        private static void ServeBundledFile(HttpListenerResponse response, string fileName, string contentType)
+        {
+            var text = TryReadBundledFile(fileName);
+            if (text == null)
+                ServeNotFound(response);
+            else
+                SendResponse(response, contentType, text);
         }
 
         private static async Task<string> ReadBody(HttpListenerRequest request)

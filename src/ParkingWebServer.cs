@@ -632,12 +632,12 @@ namespace Navigator_Server_v._1._0
             SendResponse(response, "text/html; charset=utf-8", html);
         }
 
-        private void ServeLedBoardPage(HttpListenerResponse response, string pathPrefix = "")
+        private void ServeLedBoardPage(HttpListenerResponse response, string pathPrefix = "", string fileName = "led-board.html")
         {
             // Обратная совместимость: pathPrefix = "" → {{BASE_PATH}} = "".
             var basePath = string.IsNullOrEmpty(pathPrefix) ? string.Empty : pathPrefix;
             // Загружаем файл с диска при каждом запросе (без кэширования).
-            var html = TryReadBundledFile("led-board.html");
+            var html = TryReadBundledFile(fileName);
             if (html == null)
             {
                 ServeNotFound(response);
