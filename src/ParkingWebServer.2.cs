@@ -209,21 +209,14 @@ namespace Navigator_Server_v._1._0
         }
 
         /// <summary> HTTP 500, JSON success:false. </summary>
-        private static void ServeError(HttpListenerResponse response, Exception ex)
-        {
-            try { response.StatusCode = 500; } catch { /* ответ уже отправлен */ }
-            SendResponse(response, "application/json", JsonSerializer.Serialize(new
-            {
-                success = false,
-                message = ex.Message,
-                timestamp = DateTime.Now.ToString("HH:mm:ss")
-            }));
-        }
+        private static void ServeError(HttpListenerResponse response, Exception ex) => ServeFailure(response, 500, ex);
 
         /// <summary> HTTP 400, JSON success:false с сообщением. </summary>
-        private static void ServeApiError(HttpListenerResponse response, Exception ex)
+        private static void ServeApiError(HttpListenerResponse response, Exception ex) => ServeFailure(response, 400, ex);
+
+        private static void ServeFailure(HttpListenerResponse response, int statusCode, Exception ex)
         {
-            try { response.StatusCode = 400; } catch { /* ответ уже отправлен */ }
+            try { response.StatusCode = statusCode; } catch { /* ответ уже отправлен */ }
             SendResponse(response, "application/json", JsonSerializer.Serialize(new
             {
                 success = false,

@@ -17,22 +17,12 @@ public class ControllerLinkTests
 
     private static readonly byte[] Status = FakeController.StatusData(new byte[] { 2, 1, 3, 0 }, new[] { Dip() }, 4, 1, 0x0005);
 
-    private static async Task WaitUntil(Func<bool> condition, int seconds = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "condition not reached in time");
-            await Task.Delay(50);
-        }
-    }
-
     [Fact]
     public async Task SyncFrameFillsLightsLoopsPostsTypeAndInputs()
     {
         using var server = new TestServer();
         using var fake = new FakeController(server.TcpPort, Status);
-        await WaitUntil(() => server.Tcp.GetConnectedControllerIds().Contains(160) && server.Manager.GetStatus().TotalSpots == 2);
+        await TestServer.WaitUntil(() => server.Tcp.GetConnectedControllerIds().Contains(160) && server.Manager.GetStatus().TotalSpots == 2);
 
         Assert.Equal(new[] { "green", "red", "red_cross", "transparent" },
             server.Manager.GetTrafficLights("160").Take(4).Select(l => l.Status));
@@ -49,12 +39,12 @@ public class ControllerLinkTests
     {
         using var server = new TestServer();
         using var fake = new FakeController(server.TcpPort, Status);
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
 
         server.Manager.AddCommandToController(0xA0, new byte[] { 0xC4, 0x03, 0x02 });
 
-        await WaitUntil(() => { lock (fake.Received) return fake.Received.Count > 0; });
-        await WaitUntil(() => server.Manager.GetCommandQueueCount(0xA0) == 0);
+        await TestServer.WaitUntil(() => { lock (fake.Received) return fake.Received.Count > 0; });
+        await TestServer.WaitUntil(() => server.Manager.GetCommandQueueCount(0xA0) == 0);
         Assert.Equal(FakeController.WithCrc(0xFF, 0xA0, 0xA9, 0xC4, 0x03, 0x02), fake.Received[0]);
     }
 
@@ -79,16 +69,16 @@ public class ControllerLinkTests
     {
         using var server = new TestServer();
         var fake = new FakeController(server.TcpPort, Status) { AnswerCommands = false };
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
         server.Manager.AddCommandToController(0xA0, new byte[] { 0xC5, 0x01, 0x01 });
-        await WaitUntil(() => { lock (fake.Received) return fake.Received.Count > 0; });
+        await TestServer.WaitUntil(() => { lock (fake.Received) return fake.Received.Count > 0; });
 
         fake.Dispose();
-        await WaitUntil(() => server.Tcp.GetConnectedClientsCount() == 0);
+        await TestServer.WaitUntil(() => server.Tcp.GetConnectedClientsCount() == 0);
         Assert.Equal(0, server.Manager.GetCommandQueueCount(0xA0));
 
         using var next = new FakeController(server.TcpPort, Status);
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
     }
 
     private static string Hex(byte[] image, uint start)
@@ -120,7 +110,7 @@ public class ControllerLinkTests
     {
         using var server = new TestServer();
         using var fake = new FakeController(server.TcpPort, Status);
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
         var image = Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 3)).ToArray();
 
         var state = await Flash(server, JsonSerializer.Serialize(new { controllerId = "160", hexContent = Hex(image, 0) }));
@@ -135,7 +125,7 @@ public class ControllerLinkTests
     {
         using var server = new TestServer();
         using var fake = new FakeController(server.TcpPort, Status);
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
 
         var silent = await Flash(server, JsonSerializer.Serialize(new { controllerId = "160", uartAddress = "A5", hexContent = Hex(new byte[8], 0) }));
         Assert.Contains("Identify", silent.GetProperty("error").GetString());

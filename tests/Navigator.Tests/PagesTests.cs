@@ -12,9 +12,7 @@ public class PagesTests
         var dip = new byte[25];
         dip[0] = 11; dip[1] = 3; dip[19] = 0x04; dip[20] = 0xB0; dip[23] = 1; dip[24] = 3;
         using var fake = new FakeController(server.TcpPort, FakeController.StatusData(new byte[] { 2, 1 }, new[] { dip }, 2, 2, 0));
-        var end = DateTime.UtcNow.AddSeconds(15);
-        while (server.Manager.GetStatus().TotalSpots < 2 && DateTime.UtcNow < end)
-            await Task.Delay(50);
+        await TestServer.WaitUntil(() => server.Manager.GetStatus().TotalSpots == 2);
 
         var html = await server.Http.GetStringAsync("/dashboard.html");
 

@@ -6,16 +6,6 @@ namespace Navigator.Tests;
 
 public class RoutesTests
 {
-    private static async Task WaitUntil(Func<bool> condition, int seconds = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "condition not reached in time");
-            await Task.Delay(50);
-        }
-    }
-
     private static byte[] Status(params byte[] lights) => FakeController.StatusData(lights, Array.Empty<byte[]>(), 4, 2, 0x8001);
 
     [Fact]
@@ -75,7 +65,7 @@ public class RoutesTests
     {
         using var server = new TestServer();
         using var fake = new FakeController(server.TcpPort, Status(1, 2));
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
 
         Assert.Equal("C9", (await server.GetJson("/tcp-diagnostic")).GetProperty("lastParsedCmd").GetString());
         var lights = await server.GetJson("/api/traffic-lights?controllerId=160");
@@ -88,10 +78,10 @@ public class RoutesTests
         Assert.Equal(24, read.GetProperty("settings").GetProperty("setting24").GetInt32());
 
         await server.PostJson("/api/tcp/disconnect", "");
-        await WaitUntil(() => server.Tcp.GetConnectedClientsCount() == 0);
+        await TestServer.WaitUntil(() => server.Tcp.GetConnectedClientsCount() == 0);
         Assert.False((await server.GetJson("/tcp-diagnostic")).GetProperty("hasClientConnection").GetBoolean());
         using var next = new FakeController(server.TcpPort, Status(2));
-        await WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
     }
 
     [Fact]
@@ -108,14 +98,14 @@ public class RoutesTests
         using var server = new TestServer();
         await server.PostJson("/api/settings/extra", "{\"counterResetTimezoneOffset\":0,\"minRedSecondsToCountWash\":3}");
         using var fake = new FakeController(server.TcpPort, Status(2, 2, 2));
-        await WaitUntil(() => server.Manager.GetTrafficLights("160")[2].Status == "green");
+        await TestServer.WaitUntil(() => server.Manager.GetTrafficLights("160")[2].Status == "green");
         int before = server.Manager.GetStatus().DailyWashedCars;
 
         fake.Status = Status(2, 2, 1);
-        await WaitUntil(() => server.Manager.GetTrafficLights("160")[2].Status == "red");
+        await TestServer.WaitUntil(() => server.Manager.GetTrafficLights("160")[2].Status == "red");
         await Task.Delay(3200);
         fake.Status = Status(2, 2, 2);
-        await WaitUntil(() => server.Manager.GetStatus().DailyWashedCars == before + 1);
+        await TestServer.WaitUntil(() => server.Manager.GetStatus().DailyWashedCars == before + 1);
 
         string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var stats = await server.GetJson($"/api/stats?from={today}&to={today}");

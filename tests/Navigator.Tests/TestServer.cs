@@ -29,6 +29,17 @@ public sealed class TestServer : IDisposable
         Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{httpPort}"), Timeout = TimeSpan.FromSeconds(60) };
     }
 
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 15)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException("condition not reached in time");
+            await Task.Delay(50);
+        }
+    }
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
