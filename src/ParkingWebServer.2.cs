@@ -32,8 +32,6 @@ namespace Navigator_Server_v._1._0
             _bootloader = new EvtadorBootloaderService(tcpServer);
         }
 
-        public bool IsRunning => _listener?.IsListening == true;
-
         public void Start()
         {
             lock (_listenerLock)
