@@ -104,8 +104,11 @@ public class RoutesTests
         fake.Status = Status(2, 2, 1);
         await TestServer.WaitUntil(() => server.Manager.GetTrafficLights("160")[2].Status == "red");
         await Task.Delay(3200);
+        var since = DateTime.UtcNow;
         fake.Status = Status(2, 2, 2);
-        await TestServer.WaitUntil(() => server.Manager.GetStatus().DailyWashedCars == before + 1);
+        // the counter grows before the row is written
+        await TestServer.WaitUntil(() => server.Manager.GetStatus().DailyWashedCars == before + 1
+            && WashStatsDbContext.QueryWashes(since, DateTime.UtcNow.AddMinutes(1)).Count == 1);
 
         string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var stats = await server.GetJson($"/api/stats?from={today}&to={today}");
