@@ -8,6 +8,7 @@
 using System.Net.Sockets;
 using System.Text;
 using Navigator_Server_v._1._0;
+using Navigator_Server_v._1._0.Bootloader;
 
 var host = args.Length > 0 ? args[0] : "127.0.0.1";
 var port = args.Length > 1 ? int.Parse(args[1]) : 22029;
@@ -259,7 +260,7 @@ sealed class StubController
         {
             case 0xB0:
                 var id = new byte[] { 0xFF, Address, 0xB0, 0x42, 0x53, 0x52, 0x32, BootVersion, PageSize & 0xFF, McuId };
-                Send(WithCrc(id));
+                Send(EvtadorBootProtocol.AppendCrc(id));
                 Log("boot: identify");
                 break;
             case 0xB4:
@@ -275,7 +276,7 @@ sealed class StubController
                 var page = new byte[3 + PageSize];
                 page[0] = 0xFF; page[1] = Address; page[2] = 0xB2;
                 Array.Copy(_flash, addr, page, 3, PageSize);
-                Send(WithCrc(page));
+                Send(EvtadorBootProtocol.AppendCrc(page));
                 break;
             case 0xB3:
                 Send(new byte[] { 0xFF, 0xD1, 0xFD });
@@ -286,20 +287,14 @@ sealed class StubController
         return len;
     }
 
-    private static byte[] WithCrc(byte[] body)
-    {
-        var crc = Crc16Modbus.ComputeChecksumBytes(body, 0, body.Length);
-        return body.Concat(crc).ToArray();
-    }
-
-    private static byte[] Ack(byte cmd) => WithCrc(new byte[] { 0xFF, 0xCB, Address, 0x00, cmd });
+    private static byte[] Ack(byte cmd) => EvtadorBootProtocol.AppendCrc(new byte[] { 0xFF, 0xCB, Address, 0x00, cmd });
 
     /// <summary> FC FF A0 id cmd lenHi lenLo data crc, CRC from the FF after FC. </summary>
     private static byte[] FcFrame(byte cmd, byte[] data)
     {
         var body = new List<byte> { 0xFF, 0xA0, Address, cmd, (byte)(data.Length >> 8), (byte)data.Length };
         body.AddRange(data);
-        return new byte[] { 0xFC }.Concat(WithCrc(body.ToArray())).ToArray();
+        return new byte[] { 0xFC }.Concat(EvtadorBootProtocol.AppendCrc(body.ToArray())).ToArray();
     }
 
     private byte[] StatusFrame()

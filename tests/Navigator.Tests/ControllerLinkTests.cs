@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Navigator_Server_v._1._0.Bootloader;
 using Xunit;
 
 namespace Navigator.Tests;
@@ -45,7 +46,7 @@ public class ControllerLinkTests
 
         await TestServer.WaitUntil(() => { lock (fake.Received) return fake.Received.Count > 0; });
         await TestServer.WaitUntil(() => server.Manager.GetCommandQueueCount(0xA0) == 0);
-        Assert.Equal(FakeController.WithCrc(0xFF, 0xA0, 0xA9, 0xC4, 0x03, 0x02), fake.Received[0]);
+        Assert.Equal(EvtadorBootProtocol.AppendCrc(new byte[] { 0xFF, 0xA0, 0xA9, 0xC4, 0x03, 0x02 }), fake.Received[0]);
     }
 
     [Fact]

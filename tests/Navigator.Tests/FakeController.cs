@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using Navigator_Server_v._1._0;
+using Navigator_Server_v._1._0.Bootloader;
 
 namespace Navigator.Tests;
 
@@ -43,10 +44,8 @@ public sealed class FakeController : IDisposable
         return data.ToArray();
     }
 
-    public static byte[] WithCrc(params byte[] body) => body.Concat(Crc16Modbus.ComputeChecksumBytes(body, 0, body.Length)).ToArray();
-
     private static byte[] FcFrame(byte cmd, byte[] data) =>
-        new byte[] { 0xFC }.Concat(WithCrc(new byte[] { 0xFF, 0xA0, 0xA0, cmd, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).ToArray())).ToArray();
+        new byte[] { 0xFC }.Concat(EvtadorBootProtocol.AppendCrc(new byte[] { 0xFF, 0xA0, 0xA0, cmd, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).ToArray())).ToArray();
 
     private void Send(byte[] frame)
     {
@@ -101,21 +100,21 @@ public sealed class FakeController : IDisposable
             lock (Received) Received.Add(f);
             if (f[3] == 0xCD) _boot = true;
             else if (f[3] == 0xC2) Send(FcFrame(0xC2, Config));
-            else if (AnswerCommands) Send(WithCrc(0xFF, 0xCB, 0xA0, 0x00, f[3]));
+            else if (AnswerCommands) Send(EvtadorBootProtocol.AppendCrc(new byte[] { 0xFF, 0xCB, 0xA0, 0x00, f[3] }));
             return;
         }
         if (!_boot) return;
         uint addr = f.Length >= 8 ? (uint)((f[3] << 16) | (f[4] << 8) | f[5]) : 0;
         switch (f[2])
         {
-            case 0xB0: Send(WithCrc(0xFF, 0xA0, 0xB0, 0x42, 0x53, 0x52, 0x32, 1, 0, 128)); break;
+            case 0xB0: Send(EvtadorBootProtocol.AppendCrc(new byte[] { 0xFF, 0xA0, 0xB0, 0x42, 0x53, 0x52, 0x32, 1, 0, 128 })); break;
             case 0xB5:
                 for (int k = 0; k < 32; k++) Flash[addr + f[6] * 32u + (uint)k] = f[7 + k];
                 Send(new byte[] { 0xFF, 0xD1, 0xFD });
                 break;
             case 0xB2:
                 var page = new byte[] { 0xFF, 0xA0, 0xB2 }.Concat(Enumerable.Range(0, 256).Select(k => Flash.GetValueOrDefault(addr + (uint)k, (byte)0xFF))).ToArray();
-                Send(WithCrc(page));
+                Send(EvtadorBootProtocol.AppendCrc(page));
                 break;
             case 0xB3: _boot = false; Send(new byte[] { 0xFF, 0xD1, 0xFD }); break;
         }
