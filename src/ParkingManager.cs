@@ -164,10 +164,13 @@ namespace Navigator_Server_v._1._0
 
             // Обработка смены календарных суток (по времени сброса из настроек): обнуляем счётчик ровно в это время
             var today = GetCounterDate();
-            if (_dailyWashedDate != today)
+            lock (_lock)
             {
-                _dailyWashedCars = 0;
-                _dailyWashedDate = today;
+                if (_dailyWashedDate != today)
+                {
+                    _dailyWashedCars = 0;
+                    _dailyWashedDate = today;
+                }
             }
 
             // Статистика: мойщик = пост прошёл из red в green; не считаем закрытые (red_cross) и т.п.
@@ -198,7 +201,7 @@ namespace Navigator_Server_v._1._0
                     double redSeconds = start != DateTime.MinValue ? (currentTime - start).TotalSeconds : 0;
                     if (start != DateTime.MinValue && redSeconds >= TcpPortStorage.LoadMinRedSecondsToCountWash())
                     {
-                        _dailyWashedCars++;
+                        lock (_lock) _dailyWashedCars++;
                         anyWashCounted = true;
                         WashStatsDbContext.RecordWash(controllerId, i + 1, redSeconds);
                     }
@@ -742,14 +745,16 @@ namespace Navigator_Server_v._1._0
                     if (!controllerIds.Contains(cid))
                         controllerIds.Add(cid);
                 }
+                // Тип мойки и число постов DEC-контроллера дублируются под HEX-ключом ("160" → "A0") — это не отдельный контроллер
+                bool IsHexAlias(string cid, IEnumerable<string> keys) => keys.Any(k => k != cid && byte.TryParse(k, out var b) && b.ToString("X2") == cid);
                 foreach (var cid in _controllerWashTypes.Keys)
                 {
-                    if (!controllerIds.Contains(cid))
+                    if (!controllerIds.Contains(cid) && !IsHexAlias(cid, _controllerWashTypes.Keys))
                         controllerIds.Add(cid);
                 }
                 foreach (var cid in _controllerPostsCount.Keys)
                 {
-                    if (!controllerIds.Contains(cid))
+                    if (!controllerIds.Contains(cid) && !IsHexAlias(cid, _controllerPostsCount.Keys))
                         controllerIds.Add(cid);
                 }
 

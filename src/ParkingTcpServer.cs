@@ -1067,13 +1067,14 @@ namespace Navigator_Server_v._1._0
                     Console.WriteLine($"   TX кадр C0 обнуление петли (UART 8 б): {BitConverter.ToString(packet)} — FF [адр] A9 C0 [ДИП] [3|4=петля] CRC");
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
+                // A socket closed by DisconnectCurrentClient ends the session in HandleClient.
                 throw;
             }
             catch (Exception ex)
             {
-                // A failed send that is not an IOException is not reported to the caller.
+                // Any other failed send is not reported to the caller.
                 Console.WriteLine($"❌ Ошибка отправки запроса контроллеру: {ex.Message}");
             }
         }

@@ -702,15 +702,15 @@ namespace Navigator_Server_v._1._0
                         Console.WriteLine("⚠️ Запрос без c1Payload[16] — собран устаревший фрагмент; лучше обновите страницу.");
                     }
 
+                    // The id is converted as in the other handlers before anything is stored, so
+                    // a bad id leaves the shadow untouched.
+                    byte targetController = ConvertControllerIdToByte(request_data.ControllerId);
+
                     // The shadow copy is stored before the command is queued, so it matches the
                     // bytes that will be sent. Both paths reach this point, which means a rebuilt
                     // fragment with zeros also replaces the stored snapshot.
-                    _parkingManager.SetC1PayloadShadow(request_data.ControllerId, command.AsSpan(1, 16));
+                    _parkingManager.SetC1PayloadShadow(targetController.ToString(), command.AsSpan(1, 16));
 
-                    // Here the id is converted with Convert.ToByte, not ConvertControllerIdToByte
-                    // as in the other handlers. The same id string can therefore be parsed
-                    // differently in this handler.
-                    byte targetController = Convert.ToByte(request_data.ControllerId);
                     _parkingManager.AddCommandToController(targetController, command);
 
                     var result = new

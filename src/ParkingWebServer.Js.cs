@@ -175,7 +175,7 @@ namespace Navigator_Server_v._1._0
             if (e.washedAt) {
                 var utcMs = new Date(e.washedAt).getTime();
                 var evtadorDate = new Date(utcMs + tzOffsetMin * 60 * 1000);
-                time = evtadorDate.toLocaleString('ru-RU');
+                time = evtadorDate.toLocaleString('ru-RU', { timeZone: 'UTC' });
             }
             var n = i + 1;
             var durText = '';
@@ -460,7 +460,7 @@ namespace Navigator_Server_v._1._0
         if (applyBtn) {
             var fromInput = document.getElementById('statsFrom');
             var toInput = document.getElementById('statsTo');
-            if (fromInput && toInput && fromInput.value && toInput.value) loadStats(new Date(fromInput.value), new Date(toInput.value + 'T23:59:59'));
+            if (fromInput && toInput && fromInput.value && toInput.value) loadStats(new Date(fromInput.value + 'T00:00:00'), new Date(toInput.value + 'T23:59:59'));
             return;
         }
         if (e.target.id === 'statsPostsAll') {

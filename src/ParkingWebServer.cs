@@ -391,8 +391,8 @@ namespace Navigator_Server_v._1._0
             try
             {
                 var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-                // A null body is treated as "{}", so connect works with no parameters at all.
-                var request = JsonSerializer.Deserialize<BootloaderProgramRequest>(requestBody ?? "{}", options)
+                // An empty body is treated as "{}", so connect works with no parameters at all.
+                var request = JsonSerializer.Deserialize<BootloaderProgramRequest>(string.IsNullOrWhiteSpace(requestBody) ? "{}" : requestBody, options)
                     ?? new BootloaderProgramRequest();
 
                 // Only one bootloader operation may run at a time. This check comes before session
@@ -780,7 +780,7 @@ namespace Navigator_Server_v._1._0
 
                 var allEvents = rangeQuery
                     ? EventJournal.Query(limit, offset, fromUtc, toUtc, sortAsc, postsFilter)
-                    : EventJournal.Query(limit, offset, null, null, true, null);
+                    : EventJournal.Query(limit, offset, null, null, false, null);
 
                 var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
                 var json = JsonSerializer.Serialize(new

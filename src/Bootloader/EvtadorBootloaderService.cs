@@ -65,6 +65,8 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
+                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.SetBootReady(false);
                 State.Complete(false, "Выход из boot отменён");
@@ -106,6 +108,8 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
+                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.Complete(false, "Подключение отменено", "Отменено пользователем");
             }
@@ -160,6 +164,8 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
+                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.Complete(false, "Прошивка отменена", "Отменено пользователем");
             }
@@ -483,14 +489,15 @@ public sealed class EvtadorBootloaderService
             {
                 ver = rx[i + 7];
                 // The long form covers ten bytes from the start of the match plus a two-byte CRC,
-                // and only this form supplies page size and MCU id; otherwise they stay 0.
+                // and only this form supplies page size and MCU id; otherwise they stay 0. The page
+                // size is one byte, so 256 arrives as 0.
                 if (i + 12 <= rx.Length)
                 {
                     var w = rx.AsSpan(i, 10);
                     var c = Crc16Modbus.ComputeChecksum(w.ToArray(), 0, w.Length);
                     if (rx[i + 10] == (byte)(c & 0xFF) && rx[i + 11] == (byte)(c >> 8))
                     {
-                        pageSize = rx[i + 8];
+                        pageSize = rx[i + 8] == 0 ? 256 : rx[i + 8];
                         mcuId = rx[i + 9];
                         return true;
                     }

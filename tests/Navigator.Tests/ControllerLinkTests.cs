@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using Navigator_Server_v._1._0.Bootloader;
 using Xunit;
@@ -28,6 +29,7 @@ public class ControllerLinkTests
         Assert.Equal(new[] { "green", "red", "red_cross", "transparent" },
             server.Manager.GetTrafficLights("160").Take(4).Select(l => l.Status));
         var status = server.Manager.GetStatus();
+        Assert.Equal(new[] { "160" }, status.ControllerIds);
         var occupied = Assert.Single(status.Spots, s => s.IsOccupied);
         Assert.Equal((1, "Петля 2", 1200, 1000, 2, 40), (occupied.Adress1, occupied.Isloop, occupied.Zamer, occupied.Zero, occupied.Sens, occupied.Porog));
         Assert.Equal(4, server.Manager.GetControllerPostsCount("160"));
@@ -97,6 +99,11 @@ public class ControllerLinkTests
     private static async Task<JsonElement> Flash(TestServer server, string body)
     {
         await server.PostJson("/api/bootloader/program", body);
+        return await BootloaderResult(server);
+    }
+
+    private static async Task<JsonElement> BootloaderResult(TestServer server)
+    {
         JsonElement state;
         do
         {
@@ -134,5 +141,22 @@ public class ControllerLinkTests
         var badHex = Hex(new byte[8], 0).Replace("\n:00000001FF", "").TrimEnd()[..^2] + "00\n";
         var bad = await Flash(server, JsonSerializer.Serialize(new { controllerId = "160", hexContent = badHex }));
         Assert.Contains("checksum", bad.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task CancelDuringConnectHoldsTheJobUntilGoAppHasRun()
+    {
+        using var server = new TestServer();
+        using var fake = new FakeController(server.TcpPort, Status);
+        await TestServer.WaitUntil(() => server.Tcp.IsControllerSessionReady(0xA0));
+
+        Assert.Equal(HttpStatusCode.OK, (await server.PostJson("/api/bootloader/connect", "")).Status);
+        await Task.Delay(300);
+        await server.PostJson("/api/bootloader/cancel", "");
+        await Task.Delay(50);
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.PostJson("/api/bootloader/connect", "")).Status);
+
+        var state = await BootloaderResult(server);
+        Assert.Equal("Контроллер выведен из бутлоадера", state.GetProperty("message").GetString());
     }
 }

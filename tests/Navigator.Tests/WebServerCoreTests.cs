@@ -24,8 +24,10 @@ public class WebServerCoreTests
         foreach (var id in new[] { "16", "0x10" })
             await server.PostJson("/api/control/traffic-light", $"{{\"controllerId\":\"{id}\",\"lightNumber\":1,\"status\":\"red\"}}");
         await server.PostJson("/api/control/traffic-light", "{\"controllerId\":\"A1\",\"lightNumber\":1,\"status\":\"red_cross\"}");
+        await server.PostJson("/api/save-settings", "{\"controllerId\":\"0x10\",\"c1Payload\":[9,1,30,0,0,0,1,2,30,0,0,0,0,1,0,9]}");
 
-        Assert.Equal(2, server.Manager.GetCommandQueueCount(0x10));
+        Assert.Equal(3, server.Manager.GetCommandQueueCount(0x10));
+        Assert.Equal(30, server.Manager.GetStatus().C1PayloadByController["16:9"][2]);
         Assert.Equal(new byte[] { 0xC4, 0x01, 0x03 }, server.Manager.GetNextCommand(0xA1));
 
         var (status, json) = await server.PostJson("/api/tablo/reset", "{\"controllerId\":\"300\",\"rowAddress\":\"A0\"}");
