@@ -18,7 +18,11 @@ public sealed class EvtadorBootloaderService
 
     public void Cancel(byte? uartAddressOverride = null)
     {
-        try { _cts?.Cancel(); }
+        // _cts is replaced before the running job is cancelled, so that job's catch always sees
+        // that Cancel has taken over the state.
+        var cancelled = _cts;
+        _cts = new CancellationTokenSource();
+        try { cancelled?.Cancel(); }
         catch { }
 
         var sidInt = _tcpServer.GetPrimaryConnectedControllerId();
@@ -40,7 +44,6 @@ public sealed class EvtadorBootloaderService
         var targetSid = sid.Value;
         State.SetRunning("goapp", "Выход из бутлоадера (команда 0xB3)…");
         State.AddLog($"Отмена: Go App FF {uartAddr:X2} B3 + CRC …");
-        _cts = new CancellationTokenSource();
         var ct = _cts.Token;
         _ = Task.Run(async () =>
         {
@@ -65,7 +68,7 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
-                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                // A later Cancel has replaced _cts and owns the state now: it ends it or runs go-app.
                 if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.SetBootReady(false);
@@ -108,7 +111,7 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
-                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                // A later Cancel has replaced _cts and owns the state now: it ends it or runs go-app.
                 if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.Complete(false, "Подключение отменено", "Отменено пользователем");
@@ -164,7 +167,7 @@ public sealed class EvtadorBootloaderService
             }
             catch (OperationCanceledException)
             {
-                // A later Cancel has replaced _cts and started go-app, which owns the state now.
+                // A later Cancel has replaced _cts and owns the state now: it ends it or runs go-app.
                 if (_cts?.Token != ct) return;
                 _tcpServer.SetBootloaderSessionActive(false);
                 State.Complete(false, "Прошивка отменена", "Отменено пользователем");

@@ -153,7 +153,6 @@ public class ControllerLinkTests
         Assert.Equal(HttpStatusCode.OK, (await server.PostJson("/api/bootloader/connect", "")).Status);
         await Task.Delay(300);
         await server.PostJson("/api/bootloader/cancel", "");
-        await Task.Delay(50);
         Assert.Equal(HttpStatusCode.BadRequest, (await server.PostJson("/api/bootloader/connect", "")).Status);
 
         var state = await BootloaderResult(server);
