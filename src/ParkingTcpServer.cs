@@ -431,7 +431,7 @@ namespace Navigator_Server_v._1._0
 
                 handshakeCompleted = true;
                 
-                // 2. Извлекаем ID контроллера из синхры
+                // Извлекаем ID контроллера из синхры
                 activeController = ExtractControllerIdFromSync(syncMessage);
                 if (!activeController.HasValue)
                 {
@@ -443,16 +443,16 @@ namespace Navigator_Server_v._1._0
                 Console.WriteLine($"✅ Контроллер идентифицирован: 0x{activeController.Value:X2} ({activeController.Value})");
 
                 // Эхо статуса первого синхрокадра (201/205) — иначе UI/i118 до опроса C9 видят 255 8000 до Start
-                if (syncMessage.Command == 201 && syncMessage.Data != null && syncMessage.Data.Length >= 6)
+                if (syncMessage.Command == 0xC9 && syncMessage.Data != null && syncMessage.Data.Length >= 6)
                 {
                     ProcessStatusData(activeController.Value, syncMessage.Data);
                 }
 
-                // 3. Регистрируем контроллера
+                // Регистрируем контроллера
                 _activeControllers[activeController.Value] = client;
                 _parkingManager?.InitCommandToController(activeController.Value);
                 
-                // 4. Основной цикл обмена данными — пакет отправляется только после задержки в ParkingManager.
+                // Основной цикл обмена данными — пакет отправляется только после задержки в ParkingManager.
                 // Ошибки обмена (таймаут кадра, сбой записи) не завершают сессию: TCP и синхра решают разрыв.
                 while (_isRunning)
                 {
@@ -500,7 +500,7 @@ namespace Navigator_Server_v._1._0
                         // other reply raises the retry counter.
                         if (ControllerProtocol.CommandsRequiringAck.Contains(sentCommand))
                         {
-                            if ((response.Command == 0xCB && response.Data != null && response.Data.Length > 0 && response.Data[0] == (byte)sentCommand)
+                            if ((response.Command == 0xCB && response.Data != null && response.Data.Length > 0 && response.Data[0] == sentCommand)
                                 || response.Command == 0xC9 || response.Command == sentCommand)
                                 _parkingManager?.MarkCommandAcknowledged(activeController.Value);
                             else
@@ -1029,7 +1029,7 @@ namespace Navigator_Server_v._1._0
                 }
                 if (command[0] == 0xC3 && packet.Length == 30)
                 {
-                    Console.WriteLine($"   TX кадр C3 (UART {packet.Length} б): {BitConverter.ToString(packet)} — FF [адр] A9 C3 [{24} б конфиг] CRC");
+                    Console.WriteLine($"   TX кадр C3 (UART {packet.Length} б): {BitConverter.ToString(packet)} — FF [адр] A9 C3 [24 б конфиг] CRC");
                     return;
                 }
                 if (command[0] == 0xC2 && packet.Length == 6)
@@ -1103,7 +1103,7 @@ namespace Navigator_Server_v._1._0
             byte[] body = new byte[4 + payloadLength];
             body[0] = 0xFF;
             body[1] = controllerId;
-            body[2] = 169; // A9
+            body[2] = 0xA9;
             body[3] = commandCode;
             // Array.Copy throws if payloadOffset + payloadLength runs past the payload.
             // CreatePacket calls this only after matching the exact command length, so its calls
@@ -1128,7 +1128,7 @@ namespace Navigator_Server_v._1._0
             var body = new byte[6];
             body[0] = 0xFF;
             body[1] = controllerId;
-            body[2] = 169; // A9
+            body[2] = 0xA9;
             body[3] = commandCode;
             body[4] = param4;
             body[5] = param5;
@@ -1206,7 +1206,7 @@ namespace Navigator_Server_v._1._0
 
             if (command is { Length: 2 } && command[0] == 0xCE)
             {
-                return CreateUartPayloadToController(controllerId, (byte)command[0], command, 1, 1);
+                return CreateUartPayloadToController(controllerId, command[0], command, 1, 1);
             }
 
             if (command is { Length: 1 } && command[0] == 0xCE)
@@ -1216,7 +1216,7 @@ namespace Navigator_Server_v._1._0
 
             if (command is { Length: 4 } && command[0] == 0xCB)
             {
-                return CreateUartPayloadToController(controllerId, (byte)command[0], command, 1, 3);
+                return CreateUartPayloadToController(controllerId, command[0], command, 1, 3);
             }
 
             // Обнуление петли C0: 8 байт FF ADR A9 C0 [ДИП] [3|4] CRC
@@ -1281,8 +1281,8 @@ namespace Navigator_Server_v._1._0
             }
             
             // Расчет контрольной суммы
-            int d1i = result.IndexOf(0xFC);
-            int crcStart = d1i >= 0 ? d1i + 1 : 1;
+            int fcIndex = result.IndexOf(0xFC);
+            int crcStart = fcIndex >= 0 ? fcIndex + 1 : 1;
             int crcSpanLen = result.Count - crcStart;
             byte[] crc = Crc16Modbus.ComputeChecksumBytes(result.ToArray(), crcStart, crcSpanLen);
             // The CRC bytes are appended in the order Crc16Modbus returns them. Both the parsers
@@ -1308,11 +1308,11 @@ namespace Navigator_Server_v._1._0
             {
                 if (buffer[i] != 0xFC || buffer[i + 1] != 0xFF)
                     continue;
-                if (!TryParseAfterFcFf(buffer, length, i, out var fullFromGn, out _))
+                if (!TryParseAfterFcFf(buffer, length, i, out var fcFrame, out _))
                     continue;
-                if (fullFromGn == null)
+                if (fcFrame == null)
                     continue;
-                return fullFromGn;
+                return fcFrame;
             }
 
             // 2) Затем устаревший разбор по первому FF.
@@ -1341,11 +1341,11 @@ namespace Navigator_Server_v._1._0
             if (fc + 7 > length)
                 return false;
 
-            byte arrDos = buffer[fc + 2]; // вторая сигнатура (0xA0)
+            byte secondSignature = buffer[fc + 2]; // вторая сигнатура (0xA0)
             byte addr = buffer[fc + 3];
             byte cmd = buffer[fc + 4];
-            if (arrDos != 0xA0)
-                Console.WriteLine($"⚠️ Кадр FC FF: второй заголовочный байт 0x{arrDos:X2}, ожидается БСР 0x{0xA0:X2}");
+            if (secondSignature != 0xA0)
+                Console.WriteLine($"⚠️ Кадр FC FF: второй заголовочный байт 0x{secondSignature:X2}, ожидается БСР 0x{0xA0:X2}");
 
             // Поле Len: пробуем big-endian и little-endian
             ushort dlBe = (ushort)((buffer[fc + 5] << 8) | buffer[fc + 6]);
@@ -1377,26 +1377,26 @@ namespace Navigator_Server_v._1._0
                         continue;
 
                     int dataStart = fc + 7;
-                    int crcHi = dataStart + dataLen;
-                    if (crcHi < 0 || crcHi + 2 > length)
+                    int crcOffset = dataStart + dataLen;
+                    if (crcOffset < 0 || crcOffset + 2 > length)
                         continue;
                     if (dataStart > length)
                         continue;
 
-                    ushort rx = (ushort)(buffer[crcHi] | (buffer[crcHi + 1] << 8));
-                    int id = 6 + dataLen;
+                    ushort rx = (ushort)(buffer[crcOffset] | (buffer[crcOffset + 1] << 8));
+                    int crcSpanLength = 6 + dataLen;
                     // CRC16 runs from the FF after FC over 6 + dataLen bytes: FF, A0, address,
                     // command, the two length bytes and the data. The received CRC is read low
                     // byte first. For example, with dataLen = 3 the CRC covers fc+1..fc+9, sits at
                     // fc+10..fc+11, and the frame consumes 12 bytes from FC.
-                    ushort calc = Crc16Modbus.ComputeChecksum(buffer, fc + 1, id);
+                    ushort calc = Crc16Modbus.ComputeChecksum(buffer, fc + 1, crcSpanLength);
                     if (rx == calc)
                     {
                         var body = dataLen > 0 ? new byte[dataLen] : Array.Empty<byte>();
                         if (dataLen > 0)
                             Array.Copy(buffer, dataStart, body, 0, dataLen);
-                        bytesConsumedFromFc = (crcHi + 2) - fc;
-                        Console.WriteLine($"✅ Полный кадр (FC FF, длина {name} {modeTag}): БСР 0x{arrDos:X2}, адр контр. 0x{addr:X2}, cmd=0x{cmd:X2}, данных {dataLen}");
+                        bytesConsumedFromFc = (crcOffset + 2) - fc;
+                        Console.WriteLine($"✅ Полный кадр (FC FF, длина {name} {modeTag}): БСР 0x{secondSignature:X2}, адр контр. 0x{addr:X2}, cmd=0x{cmd:X2}, данных {dataLen}");
                         parsed = new ProtocolMessage
                         {
                             Command = cmd,
@@ -1412,22 +1412,22 @@ namespace Navigator_Server_v._1._0
             // This is the fallback when no length reading passes CRC. It is a 7-byte frame FC FF
             // A0 addr cmd CRClo CRChi with no data, where the CRC covers only the 4 bytes FF A0
             // addr cmd.
-            ushort? short_crc = ComputeShortFrameCrc(buffer, fc, length);
-            if (short_crc != null)
+            ushort? shortCrc = ComputeShortFrameCrc(buffer, fc, length);
+            if (shortCrc != null)
             {
                 bytesConsumedFromFc = 7;
-                Console.WriteLine($"✅ Короткий кадр (FC FF): БСР 0x{arrDos:X2}, адр контр. 0x{addr:X2}, cmd=0x{cmd:X2}, без тела данных");
+                Console.WriteLine($"✅ Короткий кадр (FC FF): БСР 0x{secondSignature:X2}, адр контр. 0x{addr:X2}, cmd=0x{cmd:X2}, без тела данных");
                 parsed = new ProtocolMessage
                 {
                     Command = cmd,
                     Data = Array.Empty<byte>(),
-                    Checksum = (ushort)short_crc,
+                    Checksum = (ushort)shortCrc,
                     ParsedControllerAddr = addr
                 };
                 return true;
             }
 
-            Console.WriteLine($"⚠️ Смещение FC={fc}: не подошёл ни длинный (BE/LE длины), ни короткий CRC (БСР м.б.=0x{arrDos:X2}, adr=0x{addr:X2}, Len BE={dlBe} LE={dlLe})");
+            Console.WriteLine($"⚠️ Смещение FC={fc}: не подошёл ни длинный (BE/LE длины), ни короткий CRC (БСР м.б.=0x{secondSignature:X2}, adr=0x{addr:X2}, Len BE={dlBe} LE={dlLe})");
             return false;
         }
 
@@ -1576,11 +1576,11 @@ namespace Navigator_Server_v._1._0
 
             // This accepts FF cmd and also FF A0 x cmd. The second form skips A0 and the byte
             // after it, so cmd is read at shift+3.
-            int base1 = shift + 1;
+            int commandIndex = shift + 1;
             if (shift + 3 < length && buffer[shift + 1] == 0xA0)
-                base1 = shift + 3;
-            byte cmd = buffer[base1];
-            int afterHeader = base1 + 1; // L (2 байта) здесь
+                commandIndex = shift + 3;
+            byte cmd = buffer[commandIndex];
+            int afterHeader = commandIndex + 1; // L (2 байта) здесь
             if (afterHeader + 1 >= length)
                 return false;
 
@@ -1658,10 +1658,10 @@ namespace Navigator_Server_v._1._0
                     continue;
                 // A failed FC FF attempt at one offset does not stop the scan. The next FC FF pair
                 // is tried, because stray FC FF bytes can appear inside data.
-                if (TryParseAfterFcFf(buffer, length, i, out var p, out var kFcFf) && p != null)
+                if (TryParseAfterFcFf(buffer, length, i, out var p, out var consumedFromFc) && p != null)
                 {
                     message = p;
-                    consumedTotal = i + kFcFf;
+                    consumedTotal = i + consumedFromFc;
                     return true;
                 }
             }
@@ -1724,7 +1724,7 @@ namespace Navigator_Server_v._1._0
             }
             if (ControllerProtocol.CommandsRequiringAck.Contains(sentCommand))
             {
-                if (msg.Command == 0xCB && msg.Data != null && msg.Data.Length > 0 && msg.Data[0] == (byte)sentCommand)
+                if (msg.Command == 0xCB && msg.Data != null && msg.Data.Length > 0 && msg.Data[0] == sentCommand)
                     return true;
                 if (msg.Command == sentCommand)
                     return true;
@@ -1819,7 +1819,7 @@ namespace Navigator_Server_v._1._0
             // remaining lights at 0.
             for (int t = 0; t < 5 && start + t < data.Length; t++)
             {
-                byte bb = data[start + t];
+                byte lightsByte = data[start + t];
                 for (int j = 0; j < 4; j++)
                 {
                     int i = t * 4 + j;
@@ -1827,7 +1827,7 @@ namespace Navigator_Server_v._1._0
                         break;
                     // Each light is 2 bits, with the high bits first. For example, byte 0x1B (00
                     // 01 10 11) gives the lights 0, 1, 2, 3.
-                    trafficLightBytes[i] = (byte)((bb >> (6 - j * 2)) & 0x03);
+                    trafficLightBytes[i] = (byte)((lightsByte >> (6 - j * 2)) & 0x03);
                 }
             }
         }
@@ -1890,24 +1890,24 @@ namespace Navigator_Server_v._1._0
                 {
                     // In the A0 layout, byte 6 holds the record count and 25-byte records start at
                     // 7. After them come posts, wash type, and a little-endian flag word. For
-                    // example, nDi = 2 puts the tail at 57 and needs at least 62 bytes.
-                    int nDi = data.Length <= 6 ? 0 : data[6];
-                    int regStart = 7 + nDi * 25;
-                    if (regStart + 4 < data.Length)
+                    // example, dipRecordCount = 2 puts the tail at 57 and needs at least 62 bytes.
+                    int dipRecordCount = data.Length <= 6 ? 0 : data[6];
+                    int tailStart = 7 + dipRecordCount * 25;
+                    if (tailStart + 4 < data.Length)
                     {
-                        byte dipCount = data[regStart];
-                        byte washType = data[regStart + 1];
+                        byte postsCount = data[tailStart];
+                        byte washType = data[tailStart + 1];
                         // The low byte of the flag word becomes the first inputs byte and the high
                         // byte the second.
-                        ushort sflags = (ushort)(data[regStart + 2] | (data[regStart + 3] << 8));
-                        _parkingManager?.UpdateControllerPostsCount(controllerId.ToString(), dipCount);
+                        ushort sflags = (ushort)(data[tailStart + 2] | (data[tailStart + 3] << 8));
+                        _parkingManager?.UpdateControllerPostsCount(controllerId.ToString(), postsCount);
                         _parkingManager?.UpdateControllerWashType(controllerId.ToString(), washType);
                         _parkingManager?.UpdateControllerInputs(controllerId.ToString(), (byte)(sflags & 0xFF), (byte)((sflags >> 8) & 0xFF));
-                        Console.WriteLine($"🏷️ C9 (2026): постов={dipCount}, тип={washType}, Sflag=0x{sflags:X4} (payload {data.Length} б)");
+                        Console.WriteLine($"🏷️ C9 (2026): постов={postsCount}, тип={washType}, Sflag=0x{sflags:X4} (payload {data.Length} б)");
                     }
-                    else if (nDi > 0 || data.Length > 10)
+                    else if (dipRecordCount > 0 || data.Length > 10)
                     {
-                        Console.WriteLine($"ℹ️ C9 (2026): хвост не помещается (len={data.Length}, ДИП={nDi}, ожид. idx {regStart}+5)");
+                        Console.WriteLine($"ℹ️ C9 (2026): хвост не помещается (len={data.Length}, ДИП={dipRecordCount}, ожид. idx {tailStart}+5)");
                     }
                 }
                 else
@@ -1980,14 +1980,13 @@ namespace Navigator_Server_v._1._0
                     
                     // Подписи полей — ControllerProtocol.ConfigBlockFieldLabelsRu
                     string[] descriptions = ControllerProtocol.ConfigBlockFieldLabelsRu;
-                    string[] knownPorog = descriptions;
                     
                     int bCount = Math.Min(24, data.Length);
                     for (int i = 0; i < bCount; i++)
                     {
                         string hex = $"0x{data[i]:X2}";
                         string dec = data[i].ToString().PadLeft(3);
-                        string desc = i < knownPorog.Length ? knownPorog[i] : $"Поле {i + 1}";
+                        string desc = i < descriptions.Length ? descriptions[i] : $"Поле {i + 1}";
                         
                         Console.WriteLine($"│ {(i+1),-3} │ {hex,-7} │ {dec,-5} │ {desc,-11} │");
                         
@@ -2119,85 +2118,85 @@ namespace Navigator_Server_v._1._0
             // 7–8 are the sensitivity and threshold of loops 1 and 2. Bytes 15–22 are the measure
             // and zero words, big-endian. Bytes 23–24 are the state bytes. Bytes 4–6 and 9–14 are
             // the auxiliary bytes.
-            int nDi = data[6];
+            int dipRecordCount = data[6];
             int processed = 0;
-            for (int i = 0; i < nDi; i++)
+            for (int i = 0; i < dipRecordCount; i++)
             {
-                int rOffset = 7 + i * 25;
-                // A cut-off record stops the loop. Records after it are not read, even if nDi
-                // claims more.
-                if (rOffset + 25 > data.Length)
+                int recordOffset = 7 + i * 25;
+                // A cut-off record stops the loop. Records after it are not read, even if
+                // dipRecordCount claims more.
+                if (recordOffset + 25 > data.Length)
                 {
-                    Console.WriteLine($"⚠️ C9 ДИП: запись {i + 1}/{nDi} обрезана (len={data.Length})");
+                    Console.WriteLine($"⚠️ C9 ДИП: запись {i + 1}/{dipRecordCount} обрезана (len={data.Length})");
                     break;
                 }
-                byte ja1 = data[rOffset + 0];
-                byte ja2 = data[rOffset + 1];
-                byte ja3 = data[rOffset + 2];
-                byte ja4 = data[rOffset + 3];
-                byte ja5 = data[rOffset + 7];
-                byte ja6 = data[rOffset + 8];
-                ushort jw1 = (ushort)((data[rOffset + 15] << 8) | data[rOffset + 16]);
-                ushort jw2 = (ushort)((data[rOffset + 17] << 8) | data[rOffset + 18]);
-                ushort jw3 = (ushort)((data[rOffset + 19] << 8) | data[rOffset + 20]);
-                ushort jw4 = (ushort)((data[rOffset + 21] << 8) | data[rOffset + 22]);
-                byte jb1 = data[rOffset + 23];
-                byte jb2 = data[rOffset + 24];
+                byte loop1Address = data[recordOffset + 0];
+                byte loop2Address = data[recordOffset + 1];
+                byte loop1Sens = data[recordOffset + 2];
+                byte loop1Porog = data[recordOffset + 3];
+                byte loop2Sens = data[recordOffset + 7];
+                byte loop2Porog = data[recordOffset + 8];
+                ushort loop1Zamer = (ushort)((data[recordOffset + 15] << 8) | data[recordOffset + 16]);
+                ushort loop1Zero = (ushort)((data[recordOffset + 17] << 8) | data[recordOffset + 18]);
+                ushort loop2Zamer = (ushort)((data[recordOffset + 19] << 8) | data[recordOffset + 20]);
+                ushort loop2Zero = (ushort)((data[recordOffset + 21] << 8) | data[recordOffset + 22]);
+                byte loop1State = data[recordOffset + 23];
+                byte loop2State = data[recordOffset + 24];
                 // Bit 1 (value 2) of the loop's state byte means occupied.
-                bool isOcc1 = (jb1 & 2) != 0;
-                bool isOcc2 = (jb2 & 2) != 0;
+                bool loop1Occupied = (loop1State & 2) != 0;
+                bool loop2Occupied = (loop2State & 2) != 0;
 
                 // Address 0 means the loop is absent. A present loop is reported only if its state
                 // byte or measure is non-zero, so an all-zero loop leaves the current spot state
                 // unchanged.
-                if (ja1 > 0)
+                if (loop1Address > 0)
                 {
-                    if (jb1 != 0 || jw1 != 0)
+                    if (loop1State != 0 || loop1Zamer != 0)
                     {
                         _parkingManager?.UpdateParkingSpot(new ControllerMessage
                         {
                             ControllerId = controllerId.ToString(),
-                            SpotNumber = Math.Max(0, ja1 - 1),
-                            IsOccupied = isOcc1,
-                            SpotZamer = jw1,
-                            SpotZero = jw2,
-                            SpotSens = ja3,
-                            SpotPorog = ja4,
+                            SpotNumber = Math.Max(0, loop1Address - 1),
+                            IsOccupied = loop1Occupied,
+                            SpotZamer = loop1Zamer,
+                            SpotZero = loop1Zero,
+                            SpotSens = loop1Sens,
+                            SpotPorog = loop1Porog,
                             Adress = i + 1,
-                            Adress1 = ja1,
+                            Adress1 = loop1Address,
                             Isloop = "Петля 1",
                             Post_Gate = "ДИП",
-                            DipPeerAdress = ja2,
-                            LoopStateByte = jb1,
-                            LoopAuxBytes = new List<int> { data[rOffset + 4], data[rOffset + 5], data[rOffset + 6] },
+                            DipPeerAdress = loop2Address,
+                            LoopStateByte = loop1State,
+                            LoopAuxBytes = new List<int> { data[recordOffset + 4], data[recordOffset + 5], data[recordOffset + 6] },
                             Timestamp = DateTime.Now
                         });
                         processed++;
                     }
                 }
 
-                if (ja2 > 0)
+                if (loop2Address > 0)
                 {
-                    if (jb2 != 0 || jw3 != 0)
+                    if (loop2State != 0 || loop2Zamer != 0)
                     {
                         _parkingManager?.UpdateParkingSpot(new ControllerMessage
                         {
                             ControllerId = controllerId.ToString(),
-                            SpotNumber = Math.Max(0, ja2 - 1),
-                            IsOccupied = isOcc2,
-                            SpotZamer = jw3,
-                            SpotZero = jw4,
-                            SpotSens = ja5,
-                            SpotPorog = ja6,
+                            SpotNumber = Math.Max(0, loop2Address - 1),
+                            IsOccupied = loop2Occupied,
+                            SpotZamer = loop2Zamer,
+                            SpotZero = loop2Zero,
+                            SpotSens = loop2Sens,
+                            SpotPorog = loop2Porog,
                             Adress = i + 1,
-                            Adress1 = ja2,
+                            Adress1 = loop2Address,
                             Isloop = "Петля 2",
                             Post_Gate = "ДИП",
-                            DipPeerAdress = ja1,
-                            LoopStateByte = jb2,
+                            DipPeerAdress = loop1Address,
+                            LoopStateByte = loop2State,
                             LoopAuxBytes = new List<int> {
-                                data[rOffset + 9], data[rOffset + 10], data[rOffset + 11],
-                                data[rOffset + 12], data[rOffset + 13], data[rOffset + 14]
+                                data[recordOffset + 9], data[recordOffset + 10], data[recordOffset + 11],
+                                data[recordOffset + 12], data[recordOffset + 13], data[recordOffset + 14]
                             },
                             Timestamp = DateTime.Now
                         });
@@ -2209,10 +2208,10 @@ namespace Navigator_Server_v._1._0
                 // records whose loops were not reported above.
                 _parkingManager?.MergeC1PayloadShadowFrom25ByteDip(
                     controllerId.ToString(),
-                    data.AsSpan(rOffset, 25));
+                    data.AsSpan(recordOffset, 25));
             }
 
-            Console.WriteLine($"✅ C9 (БСР 2026): обработано обновлений по ДИП: {processed} (записей ДИП в кадре: {nDi})");
+            Console.WriteLine($"✅ C9 (БСР 2026): обработано обновлений по ДИП: {processed} (записей ДИП в кадре: {dipRecordCount})");
         }
 
         /// <summary>Старая фиксированная раскладка без префикса A0.</summary>
@@ -2289,8 +2288,8 @@ namespace Navigator_Server_v._1._0
                 int timerLoop2Offset = 10;  // Для петли 2: 10,11 (Таймер), 12,13 (Нуль)
                 int statusOffset = 166;    // Смещение байтов состояния петель
                 
-                int i1_var = (sensorIndex + 1) * 2;      // Адрес1
-                int i2_var = (sensorIndex + 1) * 2 + 1;  // Адрес (адрес контроллера)
+                int address1Index = (sensorIndex + 1) * 2;     // Адрес1
+                int addressIndex = (sensorIndex + 1) * 2 + 1;  // Адрес (адрес контроллера)
                 
                 // Инициализация переменных
                 int timer = 0;
@@ -2302,14 +2301,14 @@ namespace Navigator_Server_v._1._0
                 if (petlyaNumber == 1)
                 {
                     // Petlya 1: читаем из data[baseOffset + 6, 7] (Таймер), data[baseOffset + 8, 9] (Нуль)
-                    if (baseOffset + timerLoop1Offset + 3 < data.Length && i1_var + statusOffset < data.Length)
+                    if (baseOffset + timerLoop1Offset + 3 < data.Length && address1Index + statusOffset < data.Length)
                     {
                         int timerOffset = baseOffset + timerLoop1Offset;
                         timer = (data[timerOffset] << 8) | data[timerOffset + 1];
                         zero = (data[timerOffset + 2] << 8) | data[timerOffset + 3];
                         
                         // Проверяем статус из data[i1 + 166]
-                        isOccupied = (data[i1_var + statusOffset] & 2) == 2;
+                        isOccupied = (data[address1Index + statusOffset] & 2) == 2;
                         
                         // Sens и Poroga из word49, word50 (петля 1: word49_1, word50_1)
                         if (wordBaseOffset + sens1Offset + 1 < data.Length)
@@ -2327,14 +2326,14 @@ namespace Navigator_Server_v._1._0
                 else if (petlyaNumber == 2)
                 {
                     // Petlya 2: читаем из data[baseOffset + 10, 11] (Таймер), data[baseOffset + 12, 13] (Нуль)
-                    if (baseOffset + timerLoop2Offset + 3 < data.Length && i2_var + statusOffset < data.Length)
+                    if (baseOffset + timerLoop2Offset + 3 < data.Length && addressIndex + statusOffset < data.Length)
                     {
                         int timerOffset = baseOffset + timerLoop2Offset;
                         timer = (data[timerOffset] << 8) | data[timerOffset + 1];
                         zero = (data[timerOffset + 2] << 8) | data[timerOffset + 3];
                         
                         // Проверяем статус из data[i2 + 166]
-                        isOccupied = (data[i2_var + statusOffset] & 2) == 2;
+                        isOccupied = (data[addressIndex + statusOffset] & 2) == 2;
                         
                         // Sens и Poroga из word51, word52 (петля 2: word51_2, word52_2)
                         if (wordBaseOffset + sens2Offset + 1 < data.Length)
@@ -2363,7 +2362,7 @@ namespace Navigator_Server_v._1._0
                     SpotZero = zero,
                     SpotZamer = timer,
                     Adress = sensorIndex + 1,
-                    Adress1 = (int)(spotNumber + 1),
+                    Adress1 = spotNumber + 1,
                     Isloop = $"Петля {petlyaNumber}",
                     Post_Gate = "Неизвестно",
                     LoopAuxBytes = new List<int>(),   // никогда не null
