@@ -231,7 +231,7 @@ public sealed class EvtadorBootloaderService
 
     private async Task ProgramFlashAsync(
         NetworkStreamBootLink link,
-        byte controllerId,
+        byte uartAddress,
         string hexContent,
         bool erase,
         bool verify,
@@ -264,7 +264,7 @@ public sealed class EvtadorBootloaderService
         if (erase)
         {
             State.SetRunning("erase", "Стирание приложения…");
-            var tx = EvtadorBootProtocol.BuildSimpleCrc(controllerId, 0xB4);
+            var tx = EvtadorBootProtocol.BuildSimpleCrc(uartAddress, EvtadorBootProtocol.CmdEraseApp);
             // A full erase can take a long time, hence the 30 s timeout.
             var rx = await link.TransactAsync(tx, 16, 30000, ct);
             if (!IsAckOk(rx))
@@ -288,7 +288,7 @@ public sealed class EvtadorBootloaderService
                 string lastErr = "";
                 for (var attempt = 1; attempt <= 6; attempt++)
                 {
-                    var tx = EvtadorBootProtocol.BuildWritePart(controllerId, addr, part, page);
+                    var tx = EvtadorBootProtocol.BuildWritePart(uartAddress, addr, part, page);
                     var rx = await link.TransactAsync(tx, 16, 8000, ct);
                     if (IsAckOk(rx)) { ok = true; break; }
 
@@ -323,7 +323,7 @@ public sealed class EvtadorBootloaderService
                 byte[]? data = null;
                 for (var attempt = 1; attempt <= 5; attempt++)
                 {
-                    var tx = EvtadorBootProtocol.BuildReadPage(controllerId, addr);
+                    var tx = EvtadorBootProtocol.BuildReadPage(uartAddress, addr);
                     var rx = await link.TransactAsync(tx, readFrameLen + 32, 12000, ct, minBytes: readFrameLen);
                     if (TryParseReadPage(rx, out data) && data!.Length == EvtadorBootProtocol.PageSize)
                         break;
@@ -352,7 +352,7 @@ public sealed class EvtadorBootloaderService
         if (goApp)
         {
             State.SetRunning("goapp", "Запуск приложения…");
-            var frame = EvtadorBootProtocol.BuildSimpleCrc(controllerId, EvtadorBootProtocol.CmdGoApp);
+            var frame = EvtadorBootProtocol.BuildSimpleCrc(uartAddress, EvtadorBootProtocol.CmdGoApp);
             // The reply to go-app is not checked, because the controller leaves the bootloader
             // anyway.
             await link.TransactAsync(frame, 16, 5000, ct);
@@ -361,14 +361,14 @@ public sealed class EvtadorBootloaderService
         }
     }
 
-    private async Task<bool> TryIdentifyBootAsync(NetworkStreamBootLink link, byte controllerId, CancellationToken ct)
+    private async Task<bool> TryIdentifyBootAsync(NetworkStreamBootLink link, byte uartAddress, CancellationToken ct)
     {
         // Two FF bytes are sent before identify, and the 40 ms pause gives the line time to settle
         // before the first framed command.
         await link.SendAsync(new byte[] { 0xFF, 0xFF }, ct);
         await Task.Delay(40, ct);
 
-        var id = EvtadorBootProtocol.BuildSimpleCrc(controllerId, EvtadorBootProtocol.CmdIdentify);
+        var id = EvtadorBootProtocol.BuildSimpleCrc(uartAddress, EvtadorBootProtocol.CmdIdentify);
         // Twelve attempts with a 400 ms read window and an 80 ms gap wait about 5.8 s at most for
         // the bootloader to answer.
         for (var attempt = 1; attempt <= 12; attempt++)
@@ -422,7 +422,7 @@ public sealed class EvtadorBootloaderService
         // acknowledgement are tolerated.
         for (var i = 0; i + 2 < rx.Length; i++)
         {
-            if (rx[i] == 0xFF && rx[i + 1] == 0xD1 && rx[i + 2] == 0xFD)
+            if (rx[i] == 0xFF && rx[i + 1] == EvtadorBootProtocol.AckOk && rx[i + 2] == 0xFD)
                 return true;
         }
 
@@ -439,8 +439,8 @@ public sealed class EvtadorBootloaderService
                 continue;
             return rx[i + 1] switch
             {
-                0xD1 => "ACK OK",
-                0xD0 => "NACK CRC/данные",
+                EvtadorBootProtocol.AckOk => "ACK OK",
+                EvtadorBootProtocol.AckErr => "NACK CRC/данные",
                 0xD2 => "NACK RX timeout",
                 0xD3 => "NACK адрес",
                 _ => $"код 0x{rx[i + 1]:X2}"
@@ -460,7 +460,7 @@ public sealed class EvtadorBootloaderService
         // stop the match; the first candidate whose CRC checks wins.
         for (var start = 0; start + frameLen <= rx.Length; start++)
         {
-            if (rx[start] != 0xFF || rx[start + 2] != 0xB2)
+            if (rx[start] != 0xFF || rx[start + 2] != EvtadorBootProtocol.CmdReadPage)
                 continue;
 
             var frame = rx.AsSpan(start, frameLen);
@@ -487,7 +487,7 @@ public sealed class EvtadorBootloaderService
         // The loop needs eight bytes from i to read the version at i + 7.
         for (var i = 0; i + 7 < rx.Length; i++)
         {
-            if (rx[i] == 0xFF && rx[i + 2] == 0xB0 && rx[i + 3] == 0x42 &&
+            if (rx[i] == 0xFF && rx[i + 2] == EvtadorBootProtocol.CmdIdentify && rx[i + 3] == 0x42 &&
                 rx[i + 4] == 0x53 && rx[i + 5] == 0x52 && rx[i + 6] == 0x32)
             {
                 ver = rx[i + 7];
@@ -513,10 +513,7 @@ public sealed class EvtadorBootloaderService
                     var w = rx.AsSpan(i, 8);
                     var c = Crc16Modbus.ComputeChecksum(w.ToArray(), 0, w.Length);
                     if (rx[i + 8] == (byte)(c & 0xFF))
-                    {
-                        _ = rx[i + 9];
                         return true;
-                    }
                 }
 
                 // A reply that has the signature but fails both CRC checks still counts as an

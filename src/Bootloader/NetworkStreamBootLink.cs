@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Navigator_Server_v._1._0.Bootloader;
 
 /// <summary>
-/// Обмен с картой EVTADOR_Boot: TCP или TX/RX строки Ethernet-контроллера стиральной машины.
+/// Обмен с картой EVTADOR_Boot: TCP или TX/RX строки Ethernet-контроллера мойки.
 /// </summary>
 public sealed class NetworkStreamBootLink
 {
