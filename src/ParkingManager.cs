@@ -495,7 +495,7 @@ namespace Navigator_Server_v._1._0
                         DipPeerAdress = message.DipPeerAdress,
                         LoopStateByte = message.LoopStateByte,
                         LoopAuxBytes = message.LoopAuxBytes != null ? new List<int>(message.LoopAuxBytes) : new List<int>(),
-                        ConTypeWash = _controllerWashTypes.TryGetValue(message.ControllerId, out var washTypeStrUp) && int.TryParse(washTypeStrUp, out var washTypeIntUp) ? washTypeIntUp : -1
+                        ConTypeWash = _controllerWashTypes.TryGetValue(message.ControllerId, out var washTypeText) && int.TryParse(washTypeText, out var washTypeValue) ? washTypeValue : -1
                     };
 
                     _status.Spots.Add(newSpot);
@@ -760,7 +760,7 @@ namespace Navigator_Server_v._1._0
 
                 controllerIds.Sort(StringComparer.Ordinal);
 
-                var c1ByController = new Dictionary<string, System.Collections.Generic.List<int>>();
+                var c1ByController = new Dictionary<string, List<int>>();
                 foreach (var kv in _c1PayloadShadowByControllerDip)
                 {
                     var b = kv.Value;
@@ -989,8 +989,6 @@ body {{ margin:0; padding:6px 8px; background:#000; color:#eee;
                 {
                     for (int i = 0; i < lights.Length; i++)
                     {
-                        var light = lights[i];
-                        
                     }
                 }
             }
@@ -1154,7 +1152,7 @@ body {{ margin:0; padding:6px 8px; background:#000; color:#eee;
             {
                 raw = w;
             }
-            else if (controllerId?.Length <= 2 && byte.TryParse(controllerId, System.Globalization.NumberStyles.HexNumber, null, out var byHex) && _controllerWashTypes.TryGetValue(byHex.ToString(), out w))
+            else if (controllerId?.Length <= 2 && byte.TryParse(controllerId, NumberStyles.HexNumber, null, out var byHex) && _controllerWashTypes.TryGetValue(byHex.ToString(), out w))
             {
                 raw = w;
             }

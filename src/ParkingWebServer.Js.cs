@@ -515,8 +515,7 @@ namespace Navigator_Server_v._1._0
         {
             // The script text comes from a getter shown elsewhere in this class; this method only
             // sends it with a JavaScript content type.
-            string tcpControlJavaScript = GetTcpControlJavaScript();
-            SendResponse(response, "application/javascript", tcpControlJavaScript);
+            SendResponse(response, "application/javascript", GetTcpControlJavaScript());
         }
         private void ServeTcpStatus(HttpListenerResponse response)
         {

@@ -40,10 +40,10 @@ namespace Navigator_Server_v._1._0
 
                             // A JSON body without a port field deserializes successfully with
                             // Port=0, so it also falls through to the default.
-                            var request_data = JsonSerializer.Deserialize<TcpRestartRequest>(requestBody, jsonOptions);
-                            if (request_data != null)
+                            var requestData = JsonSerializer.Deserialize<TcpRestartRequest>(requestBody, jsonOptions);
+                            if (requestData != null)
                             {
-                                port = request_data.Port;
+                                port = requestData.Port;
                                 Console.WriteLine($"📊 Порт из JSON: {port}");
                             }
                             else
@@ -402,36 +402,36 @@ namespace Navigator_Server_v._1._0
                         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                     };
 
-                    var request_data = JsonSerializer.Deserialize<TrafficLightControlRequest>(requestBody, jsonOptions);
+                    var requestData = JsonSerializer.Deserialize<TrafficLightControlRequest>(requestBody, jsonOptions);
 
                     // An empty ControllerId is rejected together with a null body. The JSON
                     // literal "null" also deserializes to null and ends up here.
-                    if (request_data == null || string.IsNullOrEmpty(request_data.ControllerId))
+                    if (requestData == null || string.IsNullOrEmpty(requestData.ControllerId))
                     {
                         throw new ArgumentException("Не указан ControllerId");
                     }
 
-                    Console.WriteLine($"🚦 Управление светофором: Контроллер {request_data.ControllerId}, Светофор {request_data.LightNumber}, Статус {request_data.Status}");
+                    Console.WriteLine($"🚦 Управление светофором: Контроллер {requestData.ControllerId}, Светофор {requestData.LightNumber}, Статус {requestData.Status}");
 
                     // Конвертируем в нужные типы
-                    byte controllerId = ConvertControllerIdToByte(request_data.ControllerId);
+                    byte controllerId = ConvertControllerIdToByte(requestData.ControllerId);
 
                     // Проверяем допустимость номера светофора
-                    if (request_data.LightNumber < 1 || request_data.LightNumber > 20)
+                    if (requestData.LightNumber < 1 || requestData.LightNumber > 20)
                     {
-                        throw new ArgumentException($"Номер светофора должен быть от 1 до 20. Получено: {request_data.LightNumber}");
+                        throw new ArgumentException($"Номер светофора должен быть от 1 до 20. Получено: {requestData.LightNumber}");
                     }
 
-                    byte status = ConvertStatusToByte(request_data.Status);
+                    byte status = ConvertStatusToByte(requestData.Status);
 
-                    Console.WriteLine($"🔧 Конвертация статуса: '{request_data.Status}' -> 0x{status:X2}");
+                    Console.WriteLine($"🔧 Конвертация статуса: '{requestData.Status}' -> 0x{status:X2}");
 
                     // Создаем команду: 0xc4 nn SS
                     byte[] command = new byte[3];
                     // The frame is three bytes: opcode, light number and state code. For example,
                     // light 3 with state 0x40 is sent as C4 03 40.
                     command[0] = 0xc4;              // Команда управления светофором
-                    command[1] = (byte)request_data.LightNumber;  // Светофор № nn (01-20)
+                    command[1] = (byte)requestData.LightNumber;  // Светофор № nn (01-20)
                     command[2] = status;            // Состояние светофора SS (30, 40, 50, 90)
 
                     Console.WriteLine($"📤 Создана команда управления светофором: " +
@@ -448,8 +448,8 @@ namespace Navigator_Server_v._1._0
                         // the command stays queued while the client receives an error.
                         _parkingManager.AddCommandToController(controllerId, command);
                         EventJournal.Append("web", "web_traffic_light",
-                            JournalSummaryRu.WebTrafficLightCommand(request_data.LightNumber, request_data.Status),
-                            request_data.LightNumber);
+                            JournalSummaryRu.WebTrafficLightCommand(requestData.LightNumber, requestData.Status),
+                            requestData.LightNumber);
                         if (!sessionReady)
                         {
                             Console.WriteLine(
@@ -466,11 +466,11 @@ namespace Navigator_Server_v._1._0
                         Success = true,
                         QueuedForNextPoll = sessionReady,
                         Message = sessionReady
-                            ? $"Команда управления светофором {request_data.LightNumber} поставлена в очередь (статус: {request_data.Status}); отправка в цикле опроса (после ответа на C9)."
+                            ? $"Команда управления светофором {requestData.LightNumber} поставлена в очередь (статус: {requestData.Status}); отправка в цикле опроса (после ответа на C9)."
                             : $"Команда в очереди до подключения TCP; после связи уйдёт в цикле опроса (C9).",
-                        ControllerId = request_data.ControllerId,
-                        LightNumber = request_data.LightNumber,
-                        Status = request_data.Status,
+                        ControllerId = requestData.ControllerId,
+                        LightNumber = requestData.LightNumber,
+                        Status = requestData.Status,
                         Command = $"0x{command[0]:X2} {command[1]:X2} {command[2]:X2}",
                         Time = DateTime.Now.ToString("HH:mm:ss")
                     };
@@ -513,19 +513,19 @@ namespace Navigator_Server_v._1._0
                         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                     };
 
-                    var request_data = JsonSerializer.Deserialize<SaveControllerSettingsRequest>(requestBody, jsonOptions);
+                    var requestData = JsonSerializer.Deserialize<SaveControllerSettingsRequest>(requestBody, jsonOptions);
 
                     // Only a missing body or a missing ControllerId is rejected here. An empty
                     // ControllerId string gets through to ConvertControllerIdToByte.
-                    if (request_data?.ControllerId == null)
+                    if (requestData?.ControllerId == null)
                     {
                         throw new ArgumentException("Неверный формат запроса");
                     }
 
-                    Console.WriteLine($"💾 Сохранение настроек контроллера {request_data.ControllerId}");
+                    Console.WriteLine($"💾 Сохранение настроек контроллера {requestData.ControllerId}");
 
                     // Конвертируем HEX вместо десятичного
-                    byte controllerId = ConvertControllerIdToByte(request_data.ControllerId);
+                    byte controllerId = ConvertControllerIdToByte(requestData.ControllerId);
                     
                     // Для настроек контроллера используем ВЫСОКОСКОРОСТНЫЙ формат (24 байта)
                     int settingsCount = 24; // Всегда используем высокоскоростной формат
@@ -547,7 +547,7 @@ namespace Navigator_Server_v._1._0
                         byte settingValue = 0; // По умолчанию нулевые значения
 
                         // Значения из запроса (игнорируем строку для HEX-адреса)
-                        if (request_data.Settings != null && request_data.Settings.TryGetValue(settingKey, out int value))
+                        if (requestData.Settings != null && requestData.Settings.TryGetValue(settingKey, out int value))
                         {
                             // Only the low byte is kept, so 256 is sent as 0x00 and -1 as 0xFF,
                             // without clamping.
@@ -564,16 +564,16 @@ namespace Navigator_Server_v._1._0
                     _parkingManager.AddCommandToController(controllerId, command);
                     
                     // КРИТИЧНО: Обновляем ParkingManager и ParkingController с новыми настройками
-                    if (request_data.Settings != null)
+                    if (requestData.Settings != null)
                     {
                         // Преобразуем Dictionary<string, int> в byte[64]
                         byte[] newSettings = new byte[64];
                         
                         // Заполняем настройки из запроса
-                        for (int i = 0; i < 24; i++)
+                        for (int i = 0; i < settingsCount; i++)
                         {
                             string settingKey = $"setting{i + 1}";
-                            if (request_data.Settings.TryGetValue(settingKey, out int value))
+                            if (requestData.Settings.TryGetValue(settingKey, out int value))
                             {
                                 newSettings[i] = (byte)(value & 0xFF);
                             }
@@ -587,14 +587,14 @@ namespace Navigator_Server_v._1._0
                         // zero in what is handed to the manager. This update is skipped when
                         // Settings is null, although the all-zero command above has already been
                         // queued.
-                        _parkingManager.UpdateControllerSettings(request_data.ControllerId, newSettings);
+                        _parkingManager.UpdateControllerSettings(requestData.ControllerId, newSettings);
                     }
 
                     var result = new
                     {
                         Success = true,
-                        Message = $"Настройки контроллера {request_data.ControllerId} добавлены в очередь команд",
-                        ControllerId = request_data.ControllerId,
+                        Message = $"Настройки контроллера {requestData.ControllerId} добавлены в очередь команд",
+                        ControllerId = requestData.ControllerId,
                         CommandLength = command.Length,
                         Time = DateTime.Now.ToString("HH:mm:ss")
                     };
@@ -602,7 +602,7 @@ namespace Navigator_Server_v._1._0
                     var json = JsonSerializer.Serialize(result);
                     SendResponse(response, "application/json", json);
 
-                    Console.WriteLine($"✅ Команда записи настроек добавлена в очередь контроллера {request_data.ControllerId}");
+                    Console.WriteLine($"✅ Команда записи настроек добавлена в очередь контроллера {requestData.ControllerId}");
                 }
             }
             catch (Exception ex)
@@ -636,14 +636,14 @@ namespace Navigator_Server_v._1._0
                         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                     };
                     
-                    var request_data = JsonSerializer.Deserialize<SaveSettingsRequest>(requestBody, jsonOptions);
+                    var requestData = JsonSerializer.Deserialize<SaveSettingsRequest>(requestBody, jsonOptions);
                     
-                    if (request_data == null)
+                    if (requestData == null)
                     {
                         throw new ArgumentException("Неверный формат запроса");
                     }
                     
-                    Console.WriteLine($"⚙️ Сохранение настроек ДИП (C1): Controller={request_data.ControllerId}, Петля={request_data.Isloop}");
+                    Console.WriteLine($"⚙️ Сохранение настроек ДИП (C1): Controller={requestData.ControllerId}, Петля={requestData.Isloop}");
                     
                     // C1 PC→контроллер: ровно 16 байт после кода команды. Если есть c1Payload — **не**
                     // собираем заново и не смешиваем с Adress1/Sens/Porog (иначе затираются Петля 2 и полный снимок).
@@ -653,11 +653,11 @@ namespace Navigator_Server_v._1._0
                     // count, including an empty list, falls back to rebuilding from Adress1, Sens
                     // and Porog. Each value is clamped into 0..255, so -5 becomes 0x00 and 300
                     // becomes 0xFF rather than wrapping around.
-                    if (request_data.C1Payload != null && request_data.C1Payload.Count == 16)
+                    if (requestData.C1Payload != null && requestData.C1Payload.Count == 16)
                     {
                         for (int i = 0; i < 16; i++)
                         {
-                            command[1 + i] = (byte)Math.Clamp(request_data.C1Payload[i], 0, 255);
+                            command[1 + i] = (byte)Math.Clamp(requestData.C1Payload[i], 0, 255);
                         }
 
                         Console.WriteLine($"   C1 payload (16): {BitConverter.ToString(command, 1, 16)}");
@@ -673,18 +673,18 @@ namespace Navigator_Server_v._1._0
 
                         // Convert.ToByte throws when the value does not fit in a byte. The outer
                         // catch turns that into an error response, and nothing is queued.
-                        byte adress = Convert.ToByte(request_data.Adress1);
+                        byte adress = Convert.ToByte(requestData.Adress1);
                         // Sensitivity is limited to 1..2 and threshold to 2..100. For example,
                         // Sens=5 is sent as 2 and Porog=0 is sent as 2.
-                        byte sens = (byte)Math.Clamp(request_data.Sens, 1, 2);
-                        byte porog = (byte)Math.Clamp(request_data.Porog, 2, 100);
-                        if (request_data.Isloop == "Петля 1")
+                        byte sens = (byte)Math.Clamp(requestData.Sens, 1, 2);
+                        byte porog = (byte)Math.Clamp(requestData.Porog, 2, 100);
+                        if (requestData.Isloop == "Петля 1")
                         {
                             command[1] = adress;
                             command[2] = sens;
                             command[3] = porog;
                         }
-                        else if (request_data.Isloop == "Петля 2")
+                        else if (requestData.Isloop == "Петля 2")
                         {
                             // For "Петля 2" only sensitivity and threshold are written; byte 1
                             // stays zero and the address appears only at 13 and 16. Isloop is
@@ -704,7 +704,7 @@ namespace Navigator_Server_v._1._0
 
                     // The id is converted as in the other handlers before anything is stored, so
                     // a bad id leaves the shadow untouched.
-                    byte targetController = ConvertControllerIdToByte(request_data.ControllerId);
+                    byte targetController = ConvertControllerIdToByte(requestData.ControllerId);
 
                     // The shadow copy is stored before the command is queued, so it matches the
                     // bytes that will be sent. Both paths reach this point, which means a rebuilt
@@ -723,7 +723,7 @@ namespace Navigator_Server_v._1._0
                     var json = JsonSerializer.Serialize(result);
                     SendResponse(response, "application/json", json);
                     
-                    Console.WriteLine($"✅ Команда C1 добавлена в очередь: контроллер={request_data.ControllerId}");
+                    Console.WriteLine($"✅ Команда C1 добавлена в очередь: контроллер={requestData.ControllerId}");
                 }
             }
             catch (Exception ex)

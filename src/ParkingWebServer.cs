@@ -96,25 +96,25 @@ namespace Navigator_Server_v._1._0
 
                 // Any Isloop other than exactly "Петля 2" picks byte 3, i.e. loop 1, and that
                 // includes null or unknown text.
-                byte ringByte = string.Equals(request.Isloop, "Петля 2", StringComparison.Ordinal) ? (byte)4 : (byte)3;
+                byte loopByte = string.Equals(request.Isloop, "Петля 2", StringComparison.Ordinal) ? (byte)4 : (byte)3;
 
                 // 💉 Обнуление спота — C0 (адрес из C9, петля по Isloop)
                 var resetData = new byte[3];
                 // Frame layout is [192 = 0xC0, DIP address, loop byte]. For example DIP 5 on loop
                 // 2 gives C0 05 04.
-                resetData[0] = 192;
+                resetData[0] = 0xC0;
                 resetData[1] = (byte)dipDetectorAddress;
-                resetData[2] = ringByte;
+                resetData[2] = loopByte;
 
                 _parkingManager.AddCommandToController(controllerIdValue, resetData);
                 // The journal keeps a spot number only when it is 1 or more. Otherwise the entry
                 // is logged with no spot.
-                int? jn = spotNumber >= 1 ? spotNumber : null;
-                EventJournal.Append("web", "web_reset_spot", $"Обнуление ДИП {dipDetectorAddress}, {request.Isloop}", jn);
+                int? journalSpot = spotNumber >= 1 ? spotNumber : null;
+                EventJournal.Append("web", "web_reset_spot", $"Обнуление ДИП {dipDetectorAddress}, {request.Isloop}", journalSpot);
 
                 var jsonResponse = JsonSerializer.Serialize(new { 
                     success = true, 
-                    message = $"Обнуление отправлено (C0): контроллер {controllerIdString}, адр ДИП {dipDetectorAddress}, байт петли {ringByte}",
+                    message = $"Обнуление отправлено (C0): контроллер {controllerIdString}, адр ДИП {dipDetectorAddress}, байт петли {loopByte}",
                     adress1 = request.Adress1,
                     dipDetectorAddress,
                     loop = request.Isloop,
@@ -125,7 +125,7 @@ namespace Navigator_Server_v._1._0
 
                 SendResponse(response, "application/json", jsonResponse);
                 
-                Console.WriteLine($"✅ Команда C0 обнуления: контроллер=0x{controllerIdValue:X2}, адр ДИП=0x{resetData[1]:X2}, петля байт={ringByte}");
+                Console.WriteLine($"✅ Команда C0 обнуления: контроллер=0x{controllerIdValue:X2}, адр ДИП=0x{resetData[1]:X2}, петля байт={loopByte}");
             }
             catch (Exception ex)
             {
@@ -157,7 +157,7 @@ namespace Navigator_Server_v._1._0
                 Console.WriteLine($"🔄 Запрос перезагрузки контроллера: {request.ControllerId}");
                 
                 // Команда перезагрузки контроллера (200 = 0xC8)
-                var rebootData = new byte[] { 200 };
+                var rebootData = new byte[] { 0xC8 };
                 
                 // 🔥 ПЕРЕДАЕМ ID КОНТРОЛЛЕРА В ОЧЕРЕДЬ
                 _parkingManager.AddCommandToController(Convert.ToByte(request.ControllerId), rebootData);
@@ -200,7 +200,7 @@ namespace Navigator_Server_v._1._0
                 }
 
                 byte controllerId = ConvertControllerIdToByte(request.ControllerId);
-                _parkingManager.AddCommandToController(controllerId, new byte[] { 204 });
+                _parkingManager.AddCommandToController(controllerId, new byte[] { 0xCC });
 
                 var jsonResponse = JsonSerializer.Serialize(new
                 {
@@ -239,7 +239,7 @@ namespace Navigator_Server_v._1._0
                 // The row address uses the same parser as controller ids, so "0x10" and "16" mean
                 // the same row.
                 byte row = ConvertControllerIdToByte(request.RowAddress);
-                var payload = new byte[] { 206, row };
+                var payload = new byte[] { 0xCE, row };
                 byte controllerId = ConvertControllerIdToByte(request.ControllerId);
                 _parkingManager.AddCommandToController(controllerId, payload);
 
@@ -295,7 +295,7 @@ namespace Navigator_Server_v._1._0
 
                 // Payload is [203 = 0xCB, row, post1, post2]. For example row 0x10 with posts 3
                 // and 4 gives CB-10-03-04.
-                var payload = new byte[] { 203, row, post1, post2 };
+                var payload = new byte[] { 0xCB, row, post1, post2 };
                 byte controllerId = ConvertControllerIdToByte(request.ControllerId);
                 _parkingManager.AddCommandToController(controllerId, payload);
 
